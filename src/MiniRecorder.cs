@@ -132,8 +132,8 @@ internal sealed class DownloadWindow:Form
                 AutoSize=true,Location=new Point(18,140)};
             link.LinkClicked+=delegate
             {
-                try{Process.Start(new ProcessStartInfo("https://www.gyan.dev/ffmpeg/builds/"){UseShellExecute=true});}
-                catch{MessageBox.Show("https://www.gyan.dev/ffmpeg/builds/");}
+                try{Process.Start(new ProcessStartInfo(Bootstrap.DownloadPage){UseShellExecute=true});}
+                catch{MessageBox.Show(Bootstrap.DownloadPage);}
             };
             Button ok=new Button{Text="ОК",Bounds=new Rectangle(320,135,80,32),DialogResult=DialogResult.OK};
             f.Controls.AddRange(new Control[]{msg,link,ok});f.AcceptButton=f.CancelButton=ok;
