@@ -94,6 +94,9 @@ internal static class Bootstrap
         string name = new AssemblyName(args.Name).Name;
         // Returning null leaves any other assembly to normal probing.
         if (name != "NAudio.Core" && name != "NAudio.Wasapi" && name != "NAudio.WinMM") return null;
+        // Each byte-loaded library asks again; handing back the loaded copy keeps their types one.
+        Assembly loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name);
+        if (loaded != null) return loaded;
         using (Stream dllStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name + ".dll"))
         using (MemoryStream dll = new MemoryStream())
         { dllStream.CopyTo(dll); return Assembly.Load(dll.ToArray()); }

@@ -139,6 +139,14 @@ public class LauncherTests
     }
 
     [Fact]
+    public void ResolvingAnEmbeddedLibraryAgainGivesTheSameCopy()
+    {
+        MethodInfo resolve = typeof(Bootstrap).GetMethod("ResolveEmbedded", BindingFlags.NonPublic | BindingFlags.Static);
+        Func<object> load = () => resolve.Invoke(null, new object[] { null, new ResolveEventArgs("NAudio.Wasapi, Version=2.2.1.0") });
+        Assert.Same(load(), load());
+    }
+
+    [Fact]
     public void AppendDirectoryAddsTheFolderOnce()
     {
         Assert.Equal("A;B;C", UserPath.AppendDirectory("A;B", "C"));
