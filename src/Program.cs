@@ -107,9 +107,8 @@ internal static class Bootstrap
         if (!File.Exists(path)) return false;
         try
         {
-            Process p = new Process { StartInfo = new ProcessStartInfo(path, "-hide_banner -encoders")
-            { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true } };
-            using (p)
+            using (Process p = new Process { StartInfo = new ProcessStartInfo(path, "-hide_banner -encoders")
+            { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true } })
             {
                 p.Start();
                 Task<string> encoders = p.StandardOutput.ReadToEndAsync();
